@@ -350,11 +350,4 @@ namespace SpdFlasherGui
             this.DragMove();
         }
     }
-
-    public class LanguageOption
-    {
-        public string Name { get; set; } = null!;
-        public string Code { get; set; } = null!;
-        public FlowDirection Direction { get; set; }
-    }
 }

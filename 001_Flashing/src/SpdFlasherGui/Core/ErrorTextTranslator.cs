@@ -1,0 +1,7 @@
+namespace SpdFlasherGui.Core
+{
+    public static class ErrorTextTranslator
+    {
+        public static string TranslateMessage(string message) => message;
+    }
+}
