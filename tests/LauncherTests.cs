@@ -16,9 +16,8 @@ namespace SpdFlasher.Tests
         public void LauncherUnpacksTheSetupIntoANewTempFolder()
         {
             string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-            string launcherDir = Path.Combine(RepoRoot(), "003_part", "src");
-            string launcher = Path.Combine(launcherDir, "bin", configuration, "net48", "Launcher.exe");
-            string publishedSetup = Path.Combine(launcherDir, "obj", configuration, "net48", "setup");
+            string launcher = Path.Combine(RepoRoot(), "003_part", "src", "bin", configuration, "net48", "Launcher.exe");
+            string publishedSetup = Path.Combine(RepoRoot(), "002_SpdFlasherSetup", "src", "obj", configuration, "setup-publish");
             string tempDir = Directory.CreateTempSubdirectory("launcher-").FullName;
             try
             {
