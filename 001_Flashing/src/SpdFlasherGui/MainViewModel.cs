@@ -567,6 +567,7 @@ namespace SpdFlasherGui
 
         private async Task InitializeAsync()
         {
+            await CheckForApplicationUpdateAsync();
             try
             {
                 SyncStatus = Application.Current.TryFindResource("Str_Connecting") as string ?? "Connecting to server...";

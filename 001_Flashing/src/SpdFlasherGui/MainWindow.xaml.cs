@@ -1,4 +1,7 @@
+using System;
+using System.Globalization;
 using System.Windows;
+using System.Windows.Data;
 
 namespace SpdFlasherGui
 {
@@ -8,6 +11,25 @@ namespace SpdFlasherGui
         {
             InitializeComponent();
             DataContext = new MainViewModel();
+            // The view model empties EditPassword when the popup opens; the box follows it.
+            ProfileOverlay.IsVisibleChanged += (_, _) => EditPasswordBox.Clear();
         }
+
+        private void EditPasswordBox_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is MainViewModel vm) vm.EditPassword = EditPasswordBox.Password;
+        }
+    }
+
+    /// <summary>
+    /// True when the two bound values are equal: marks the firmware item that is SelectedFirmwareName.
+    /// </summary>
+    public class EqualityConverter : IMultiValueConverter
+    {
+        public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture) =>
+            values.Length == 2 && Equals(values[0], values[1]);
+
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture) =>
+            throw new NotSupportedException();
     }
 }
