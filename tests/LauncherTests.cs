@@ -16,8 +16,8 @@ namespace SpdFlasher.Tests
         public void LauncherUnpacksTheSetupIntoANewTempFolder()
         {
             string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-            string launcher = Path.Combine(RepoRoot(), "003_part", "src", "bin", configuration, "net48", "Launcher.exe");
-            string publishedSetup = Path.Combine(RepoRoot(), "002_SpdFlasherSetup", "src", "obj", configuration, "setup-publish");
+            string launcher = Path.Combine(TestPaths.RepoRoot(), "003_part", "src", "bin", configuration, "net48", "Launcher.exe");
+            string publishedSetup = Path.Combine(TestPaths.RepoRoot(), "002_SpdFlasherSetup", "src", "obj", configuration, "setup-publish");
             string tempDir = Directory.CreateTempSubdirectory("launcher-").FullName;
             try
             {
@@ -41,13 +41,6 @@ namespace SpdFlasher.Tests
             {
                 Directory.Delete(tempDir, true);
             }
-        }
-
-        internal static string RepoRoot()
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "SpdFlasher.slnx"))) dir = dir.Parent!;
-            return dir.FullName;
         }
     }
 }
