@@ -277,7 +277,7 @@ namespace SpdFlasherSetup
                 if (response.IsSuccessStatusCode)
                 {
                     var json = await response.Content.ReadAsStringAsync();
-                    var doc = JsonDocument.Parse(json);
+                    using var doc = JsonDocument.Parse(json);
                     // A success response without a "branding" object falls through with no status
                     // message change, and Next stays disabled.
                     if (doc.RootElement.TryGetProperty("branding", out var brand))
@@ -433,10 +433,12 @@ namespace SpdFlasherSetup
 
         private async Task ExtractAppFiles(string dest)
         {
+            // The window's resources are read on the UI thread, before the worker starts.
+            string bundleNotFound = this.FindResource("BundleNotFound") as string ?? "Could not find app bundle.";
             await Task.Run(() => {
                 var assembly = Assembly.GetExecutingAssembly();
                 using var zipStream = assembly.GetManifestResourceStream("SpdFlasherSetup.Resources.app.zip");
-                if (zipStream == null) throw new Exception(this.FindResource("BundleNotFound") as string ?? "Could not find app bundle.");
+                if (zipStream == null) throw new Exception(bundleNotFound);
 
                 // Directory entries have an empty Name and only create folders. File entries
                 // overwrite existing files, which is what lets an update replace the previous

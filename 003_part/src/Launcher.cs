@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Diagnostics;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 class Launcher
@@ -51,9 +52,10 @@ class Launcher
             startInfo.WorkingDirectory = tempDir;
             if (args != null && args.Length > 0)
             {
-                // Each argument is wrapped in quotes with inner quotes escaped, so an argument
-                // containing spaces reaches setup as one argument: a b becomes "a b".
-                startInfo.Arguments = string.Join(" ", Array.ConvertAll(args, delegate(string arg) { return "\"" + arg.Replace("\"", "\\\"") + "\""; }));
+                // Each argument is wrapped in quotes with inner quotes escaped, and the backslashes
+                // before an inner or the closing quote doubled, so an argument reaches setup as one
+                // argument: a b becomes "a b", and C:\dir\ becomes "C:\dir\\".
+                startInfo.Arguments = string.Join(" ", Array.ConvertAll(args, delegate(string arg) { return "\"" + Regex.Replace(arg, @"(\\*)(""|\z)", delegate(Match m) { return m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Length > 0 ? "\\\"" : ""); }) + "\""; }));
             }
             // Setup is not waited on, so the temp folder must stay in place while it runs from
             // there.

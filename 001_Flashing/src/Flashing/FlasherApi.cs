@@ -333,10 +333,9 @@ public class FlasherApi
 
             return result;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // Unlike GetAccount, a failure here yields an empty AppConfig with Error unset.
-            return new AppConfig();
+            return new AppConfig { Error = ex.Message };
         }
     }
 

@@ -63,6 +63,7 @@ namespace Flashing
         {
             if (_Updating) return false;
             _Updating = true;
+            UpdateWindow? progressWindow = null;
             try
             {
                 // 获取更新信息
@@ -72,7 +73,7 @@ namespace Flashing
                     return false;
 
                 // 显示更新窗口
-                var progressWindow = new UpdateWindow();
+                progressWindow = new UpdateWindow();
                 progressWindow.SetVersions(result.CurrentVersion, result.LatestVersion);
                 progressWindow.SetReleaseNotes(result.ReleaseNotes);
                 progressWindow.SetStatus(Application.Current.TryFindResource(StringTable.DecodedString558()) as string ?? StringTable.DecodedString559());
@@ -151,7 +152,12 @@ namespace Flashing
                 MessageBox.Show($"{Application.Current.TryFindResource(StringTable.DecodedString577()) as string ?? StringTable.DecodedString578()}{StringTable.DecodedString141()}{ex.Message}",
                     Application.Current.TryFindResource(StringTable.DecodedString579()) as string ?? StringTable.DecodedString580(),
                     MessageBoxButton.OK, MessageBoxImage.Warning);
+                progressWindow?.Close();
                 return false;
+            }
+            finally
+            {
+                _Updating = false;
             }
         }
     }

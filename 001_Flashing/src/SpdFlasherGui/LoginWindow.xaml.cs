@@ -259,6 +259,9 @@ namespace SpdFlasherGui
             ErrorText.Foreground = Brushes.White;
             ErrorControl.Visibility = Visibility.Visible;
             
+            // The button stays disabled while the request runs, so a second click cannot start
+            // another login.
+            ActionButton.IsEnabled = false;
             bool success;
             if (_isRegisterMode)
             {
@@ -268,6 +271,7 @@ namespace SpdFlasherGui
             {
                 success = await SessionState.LoginAsync(email, password, code);
             }
+            ActionButton.IsEnabled = true;
             
             if (success)
             {
@@ -327,8 +331,9 @@ namespace SpdFlasherGui
             // Null or empty comes back unchanged, letting the caller use its generic failure text.
             if (string.IsNullOrEmpty(error)) return error;
 
-            // Current language is Hebrew (index 0)
-            if (LangCombo.SelectedIndex != 0) return error;
+            // Hebrew (index 0) and Yiddish (index 2) are translated; English (index 1) keeps the
+            // server's own text.
+            if (LangCombo.SelectedIndex == 1) return error;
 
             // Substring matches on lowercased text, checked in order; the first hit wins, and
             // unmatched messages are returned as they came.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
@@ -459,14 +460,15 @@ namespace SpdFlasherGui
         [ObservableProperty]
         private bool _isForceRepartition = false;
         private CancellationTokenSource _appLifecycleCts = new CancellationTokenSource();
-        private readonly Dictionary<string, DateTime> _portCooldownUntil = new(StringComparer.OrdinalIgnoreCase);
+        // Written by the flash workers and the UI thread while the scanner reads it.
+        private readonly ConcurrentDictionary<string, DateTime> _portCooldownUntil = new(StringComparer.OrdinalIgnoreCase);
         private readonly HashSet<string> _pendingFirmwareDeletes = new(StringComparer.OrdinalIgnoreCase);
 
         public MainViewModel()
         {
             // The exit handler deletes queued firmware files that were never flushed by a
-            // selection change or logout.
-            Application.Current.Exit += (_, __) => FlushPendingFirmwareDeletes();
+            // selection change or logout; Logout removes it.
+            Application.Current.Exit += OnApplicationExit;
 
             // Load languages
             AvailableLanguages = new ObservableCollection<LanguageOption>
@@ -490,6 +492,8 @@ namespace SpdFlasherGui
             StartPortScanner(_appLifecycleCts.Token);
             StartBackgroundSync(_appLifecycleCts.Token);
         }
+
+        private void OnApplicationExit(object sender, ExitEventArgs e) => FlushPendingFirmwareDeletes();
 
         private void QueueFirmwareDelete(string? filePath)
         {
@@ -1032,6 +1036,7 @@ namespace SpdFlasherGui
         private void Logout()
         {
             FlushPendingFirmwareDeletes();
+            Application.Current.Exit -= OnApplicationExit;
             // Cancelling stops the port scanner and the background sync started in the
             // constructor.
             _appLifecycleCts.Cancel();
@@ -1517,7 +1522,7 @@ namespace SpdFlasherGui
                     }
                     // The stage is reset to waiting only when the last result is Normal, so the
                     // success and error states stay until the user resumes.
-                    if (!ActiveTasks.Any(t => t.IsBusy) && LastFlashStatus == "Normal")
+                    if (!Application.Current.Dispatcher.Invoke(() => ActiveTasks.Any(t => t.IsBusy)) && LastFlashStatus == "Normal")
                     {
                         Application.Current.Dispatcher.Invoke(() => SetWorkflowStage(StageWaitingForDevice));
                     }
@@ -1538,7 +1543,7 @@ namespace SpdFlasherGui
                             .Select(kvp => kvp.Key)
                             .ToList())
                         {
-                            _portCooldownUntil.Remove(staleCooldown);
+                            _portCooldownUntil.TryRemove(staleCooldown, out _);
                         }
 
                         foreach (var activeTask in ActiveTasks.Where(t => !currentPorts.Contains(t.PortName) && !t.IsBusy).ToList())
@@ -1556,7 +1561,7 @@ namespace SpdFlasherGui
                             bool hasCooldown = _portCooldownUntil.TryGetValue(port, out var cooldownUntil);
                             if (hasCooldown && DateTime.UtcNow < cooldownUntil) continue;
 
-                            var existing = ActiveTasks.FirstOrDefault(t => t.PortName == port);
+                            var existing = Application.Current.Dispatcher.Invoke(() => ActiveTasks.FirstOrDefault(t => t.PortName == port));
                             if (existing == null)
                             {
                                 if (newPorts.Contains(port))
@@ -1579,7 +1584,7 @@ namespace SpdFlasherGui
                                     // entry is removed so this retry fires only once, and the task
                                     // stays out of the UI until the flash reports progress above
                                     // zero.
-                                    _portCooldownUntil.Remove(port);
+                                    _portCooldownUntil.TryRemove(port, out _);
                                     var retryTask = new FlashViewModel { PortName = port };
                                     retryTask.ShortLog = Application.Current.TryFindResource("Str_Waiting") as string ?? "Waiting...";
                                     RunFlashTask(retryTask, false);
@@ -1778,7 +1783,7 @@ namespace SpdFlasherGui
                     // application exit.
                     if (!string.IsNullOrEmpty(flashFwName) && selectedFirmware != null && selectedFirmware.DeleteAfterFlash == 1)
                     {
-                        QueueFirmwareDelete(flashFile);
+                        Application.Current.Dispatcher.Invoke(() => QueueFirmwareDelete(flashFile));
                     }
                 }
                 catch (Exception ex)
@@ -1832,7 +1837,7 @@ namespace SpdFlasherGui
                         OnPropertyChanged(nameof(ShowPostFlashAction));
                     });
                     // Global busy is cleared only when no other task is still flashing.
-                    if (!ActiveTasks.Any(t => t.IsBusy)) IsGlobalBusy = false;
+                    if (!Application.Current.Dispatcher.Invoke(() => ActiveTasks.Any(t => t.IsBusy))) IsGlobalBusy = false;
                 }
             });
         }
