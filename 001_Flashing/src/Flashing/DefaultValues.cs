@@ -6,7 +6,7 @@ namespace Flashing
 {
     public static class DefaultValues
     {
-        public static string DefaultStringOne = StringTable.DecodedString91();
-        public static string DefaultStringTwo = StringTable.DecodedString399();
+        public static string ImporterCode = StringTable.DecodedString91();
+        public static string DefaultSubtitle = StringTable.DecodedString399();
     }
 }

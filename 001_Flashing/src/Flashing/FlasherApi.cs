@@ -301,14 +301,14 @@ public class FlasherApi
     }
 
     /// <summary>
-    /// Запрос данных по идентификатору.
+    /// Запрос брендинга по коду импортера.
     /// </summary>
-    public static async Task<BrandingResponse?> GetFirmware(string id)
+    public static async Task<BrandingResponse?> GetBranding(string importerCode)
     {
         try
         {
-            // The id is appended without URL escaping.
-            var response = await _httpClient.GetAsync(StringTable.DecodedString528() + id);
+            // The code is appended without URL escaping.
+            var response = await _httpClient.GetAsync(StringTable.DecodedString528() + importerCode);
             var content = await response.Content.ReadAsStringAsync();
             var result = JsonSerializer.Deserialize<BrandingResponse>(content, _jsonOptions);
 
@@ -340,31 +340,31 @@ public class FlasherApi
     }
 
     /// <summary>
-    /// Отправка обращения в поддержку с необязательным вложением.
+    /// Обновление профиля с необязательным аватаром.
     /// </summary>
-    public static async Task<bool> SubmitSupportRequest(string? title, string? description, string? category, string? filePath)
+    public static async Task<bool> UpdateProfile(string? fullName, string? phone, string? password, string? avatarFilePath)
     {
         try
         {
             using var form = new MultipartFormDataContent();
 
             // Empty fields are left out of the form entirely.
-            if (!string.IsNullOrEmpty(title))
-                form.Add(new StringContent(title), StringTable.DecodedString544());
+            if (!string.IsNullOrEmpty(fullName))
+                form.Add(new StringContent(fullName), StringTable.DecodedString544());
 
-            if (!string.IsNullOrEmpty(description))
-                form.Add(new StringContent(description), StringTable.DecodedString545());
+            if (!string.IsNullOrEmpty(phone))
+                form.Add(new StringContent(phone), StringTable.DecodedString545());
 
-            if (!string.IsNullOrEmpty(category))
-                form.Add(new StringContent(category), StringTable.DecodedString546());
+            if (!string.IsNullOrEmpty(password))
+                form.Add(new StringContent(password), StringTable.DecodedString546());
 
-            // A missing attachment is skipped silently and the request is still sent. An existing
+            // A missing avatar file is skipped silently and the request is still sent. An existing
             // file is read whole into memory.
-            if (!string.IsNullOrEmpty(filePath) && File.Exists(filePath))
+            if (!string.IsNullOrEmpty(avatarFilePath) && File.Exists(avatarFilePath))
             {
-                var fileContent = new ByteArrayContent(File.ReadAllBytes(filePath));
+                var fileContent = new ByteArrayContent(File.ReadAllBytes(avatarFilePath));
                 fileContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(StringTable.DecodedString547());
-                form.Add(fileContent, StringTable.DecodedString548(), Path.GetFileName(filePath));
+                form.Add(fileContent, StringTable.DecodedString548(), Path.GetFileName(avatarFilePath));
             }
 
             var response = await _httpClient.PostAsync(StringTable.DecodedString549(), form);

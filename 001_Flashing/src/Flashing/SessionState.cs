@@ -104,10 +104,10 @@ namespace Flashing
             return ApplyLoginResult(result);
         }
 
-        public static async System.Threading.Tasks.Task<bool> LoginWithDetailsAsync(string email, string password, string server, string clientId, string deviceId)
+        public static async System.Threading.Tasks.Task<bool> RegisterAsync(string email, string password, string importerCode, string fullName, string phone)
         {
             LastError = null;
-            var result = await FlasherApi.Register(email, password, server, clientId, deviceId);
+            var result = await FlasherApi.Register(email, password, importerCode, fullName, phone);
             return ApplyLoginResult(result);
         }
 
@@ -201,28 +201,28 @@ namespace Flashing
         /// </summary>
         public static System.Collections.Generic.Dictionary<string, bool> GetPermissions() => Permissions;
 
-        public static void FlashAndReport(string device, string firmware, string model, string mode,
-            string? port = null, string? baud = null, int retries = 0,
-            string? partition = null, string? label = null, string? password = null,
-            int attempts = 0)
+        public static void ReportFlash(string action, string device, string status, string details,
+            string? imei = null, string? attemptId = null, int firmwareId = 0,
+            string? firmwareName = null, string? firmwareVersion = null, string? stage = null,
+            int durationSeconds = 0)
         {
             // This blocks the caller until the report completes. Task.Run starts the send on a
             // pool thread, so its awaits do not need the blocked calling thread to resume.
             var ok = System.Threading.Tasks.Task.Run(() =>
-                FlasherApi.SendFlashReport(device, firmware, model, mode, port, baud, retries,
-                    partition, label, password, attempts))
+                FlasherApi.SendFlashReport(action, device, status, details, imei, attemptId, firmwareId,
+                    firmwareName, firmwareVersion, stage, durationSeconds))
                 .GetAwaiter().GetResult();
-            Console.WriteLine($"[WriteLog] {device} model={model} firmware={firmware} baud={baud} port={port} mode={mode} ok={ok}");
+            Console.WriteLine($"[WriteLog] {action} status={status} device={device} attemptId={attemptId} imei={imei} details={details} ok={ok}");
         }
 
-        public static async System.Threading.Tasks.Task<bool> FlashAsync(string device, string firmware, string model, string mode,
-            string? port = null, string? baud = null, int retries = 0,
-            string? partition = null, string? label = null, string? password = null,
-            int attempts = 0)
+        public static async System.Threading.Tasks.Task<bool> ReportFlashAsync(string action, string device, string status, string details,
+            string? imei = null, string? attemptId = null, int firmwareId = 0,
+            string? firmwareName = null, string? firmwareVersion = null, string? stage = null,
+            int durationSeconds = 0)
         {
-            var ok = await FlasherApi.SendFlashReport(device, firmware, model, mode, port, baud, retries,
-                partition, label, password, attempts);
-            Console.WriteLine($"[WriteLog] {device} model={model} firmware={firmware} baud={baud} port={port} mode={mode} ok={ok}");
+            var ok = await FlasherApi.SendFlashReport(action, device, status, details, imei, attemptId, firmwareId,
+                firmwareName, firmwareVersion, stage, durationSeconds);
+            Console.WriteLine($"[WriteLog] {action} status={status} device={device} attemptId={attemptId} imei={imei} details={details} ok={ok}");
             return ok;
         }
     }

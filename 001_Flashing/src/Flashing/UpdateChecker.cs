@@ -15,12 +15,12 @@ namespace Flashing
     /// </summary>
     internal static class UpdateChecker
     {
-        private static bool _Updating = false;
+        private static bool _isUpdating = false;
         
         /// <summary>
         /// 获取安装包中的导入口令
         /// </summary>
-        private static string GetBundledImporterSecret()
+        private static string GetBundledImporterCode()
         {
             try
             {
@@ -61,8 +61,8 @@ namespace Flashing
         /// <returns>true 表示找到更新并启动安装包，false 表示不需要更新或检查失败</returns>
         public static async Task<bool> CheckForUpdateAsync()
         {
-            if (_Updating) return false;
-            _Updating = true;
+            if (_isUpdating) return false;
+            _isUpdating = true;
             UpdateWindow? progressWindow = null;
             try
             {
@@ -128,7 +128,7 @@ namespace Flashing
                 await Application.Current.Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Background);
 
                 // 检测是否有导入口令
-                var explicitCode = GetBundledImporterSecret();
+                var explicitCode = GetBundledImporterCode();
                 var currentAppDir = GetCurrentAppDirectory();
                 
                 var args = StringTable.DecodedString91();
@@ -157,7 +157,7 @@ namespace Flashing
             }
             finally
             {
-                _Updating = false;
+                _isUpdating = false;
             }
         }
     }

@@ -36,13 +36,13 @@ namespace SpdFlasherGui
                 string confPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "importer.conf");
                 if (File.Exists(confPath))
                 {
-                    // Read failures are swallowed, leaving DefaultStringOne unchanged so the code
-                    // field stays available.
+                    // Read failures are swallowed, leaving DefaultValues.ImporterCode unchanged so the
+                    // code field stays available.
                     string loadedCode = File.ReadAllText(confPath).Trim();
                     // Strict validation: exactly 4 chars
                     if (!string.IsNullOrEmpty(loadedCode) && loadedCode.Length == 4)
                     {
-                        DefaultValues.DefaultStringOne = loadedCode;
+                        DefaultValues.ImporterCode = loadedCode;
                     }
                 }
             }
@@ -78,13 +78,13 @@ namespace SpdFlasherGui
             LangCombo.SelectedIndex = defaultIndex >= 0 ? defaultIndex : 0;
             
             // See if a code was provided in the EXE or settings
-            if (!string.IsNullOrEmpty(DefaultValues.DefaultStringOne))
+            if (!string.IsNullOrEmpty(DefaultValues.ImporterCode))
             {
                 // Hardcoded Build or previously loaded: Hide input and use what we have
-                ImporterCodeBox.Text = DefaultValues.DefaultStringOne;
+                ImporterCodeBox.Text = DefaultValues.ImporterCode;
                 // With a preset code the field is hidden and the default subtitle shown.
                 ImporterCodePanel.Visibility = Visibility.Collapsed;
-                SubtitleText.Text = DefaultValues.DefaultStringTwo;
+                SubtitleText.Text = DefaultValues.DefaultSubtitle;
             }
             else
             {
@@ -112,11 +112,11 @@ namespace SpdFlasherGui
 
         private async Task FetchAndApplyBranding(string code)
         {
-            var branding = await FlasherApi.GetFirmware(code);
+            var branding = await FlasherApi.GetBranding(code);
             // A null result or missing branding leaves subtitle and logo unchanged.
             if (branding?.Branding != null)
             {
-                SubtitleText.Text = branding.Branding.CustomTitle ?? DefaultValues.DefaultStringTwo;
+                SubtitleText.Text = branding.Branding.CustomTitle ?? DefaultValues.DefaultSubtitle;
                 
                 if (!string.IsNullOrEmpty(branding.Branding.AppLogoUrl))
                 {
@@ -246,7 +246,7 @@ namespace SpdFlasherGui
 
             // A preset code is never written to settings; a typed one is saved before the server
             // call, so it persists even when login fails.
-            if (string.IsNullOrEmpty(DefaultValues.DefaultStringOne))
+            if (string.IsNullOrEmpty(DefaultValues.ImporterCode))
             {
                 var settings = SettingsStore.LoadSettings();
                 settings.ImporterCode = code;
@@ -265,7 +265,7 @@ namespace SpdFlasherGui
             bool success;
             if (_isRegisterMode)
             {
-                success = await SessionState.LoginWithDetailsAsync(email, password, code, fullName, phone);
+                success = await SessionState.RegisterAsync(email, password, code, fullName, phone);
             }
             else
             {
@@ -306,12 +306,12 @@ namespace SpdFlasherGui
 
         private void ToggleMode_Click(object sender, RoutedEventArgs e)
         {
-            // Hidden in both modes whenever DefaultStringOne is set.
+            // Hidden in both modes whenever DefaultValues.ImporterCode is set.
             _isRegisterMode = !_isRegisterMode;
             UpdateModeText();
             
             // Only show the code if it wasn't hardcoded in the EXE
-            if (!string.IsNullOrEmpty(DefaultValues.DefaultStringOne))
+            if (!string.IsNullOrEmpty(DefaultValues.ImporterCode))
             {
                 ImporterCodePanel.Visibility = Visibility.Collapsed;
             }

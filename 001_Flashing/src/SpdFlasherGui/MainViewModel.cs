@@ -181,7 +181,7 @@ namespace SpdFlasherGui
             IsSavingProfile = true;
             try
             {
-                bool success = await FlasherApi.SubmitSupportRequest(EditFullName, EditPhone, EditPassword, EditAvatarFilePath);
+                bool success = await FlasherApi.UpdateProfile(EditFullName, EditPhone, EditPassword, EditAvatarFilePath);
                 if (success)
                 {
                     UserFullName = EditFullName;
@@ -1776,7 +1776,7 @@ namespace SpdFlasherGui
                     // a marker between them. A 30000-character log uploads as 15000 characters
                     // plus the marker.
                     var logToUpload = string.IsNullOrEmpty(task.Log) ? "" : (task.Log.Length > 20000 ? task.Log.Substring(0, 5000) + "\n...[TRUNCATED_DUE_TO_SIZE]...\n" + task.Log.Substring(task.Log.Length - 10000) : task.Log);
-                    SessionState.FlashAndReport("FLASH_SUCCESS", flashFwName, StageSuccess, logToUpload, imeiVal, task.AttemptId, selectedFirmware?.Id ?? 0, selectedFirmware?.Name, selectedFirmware?.Version, "completed", task.ElapsedSeconds);
+                    SessionState.ReportFlash("FLASH_SUCCESS", flashFwName, StageSuccess, logToUpload, imeiVal, task.AttemptId, selectedFirmware?.Id ?? 0, selectedFirmware?.Name, selectedFirmware?.Version, "completed", task.ElapsedSeconds);
 
                     // Only a server firmware that matched the catalog and has DeleteAfterFlash 1
                     // is queued. The file is deleted later, on a selection change, logout or
@@ -1807,7 +1807,7 @@ namespace SpdFlasherGui
                     task.AppendLogLine($"{$"{Application.Current.TryFindResource("Str_ErrorPrefix") ?? "[!] ERROR:"} {ex.Message}"}");
                     var imeiErr = task.Imei.Replace(Application.Current.TryFindResource("Str_ImeiPrefix") as string ?? "IMEI: ", "").Trim();
                     var logToUploadErr = string.IsNullOrEmpty(task.Log) ? "" : (task.Log.Length > 20000 ? task.Log.Substring(0, 5000) + "\n...[TRUNCATED_DUE_TO_SIZE]...\n" + task.Log.Substring(task.Log.Length - 10000) : task.Log);
-                    SessionState.FlashAndReport("FLASH_ERROR", flashFwName, "fail", logToUploadErr, imeiErr, task.AttemptId, selectedFirmware?.Id ?? 0, selectedFirmware?.Name, selectedFirmware?.Version, "failed", task.ElapsedSeconds);
+                    SessionState.ReportFlash("FLASH_ERROR", flashFwName, "fail", logToUploadErr, imeiErr, task.AttemptId, selectedFirmware?.Id ?? 0, selectedFirmware?.Name, selectedFirmware?.Version, "failed", task.ElapsedSeconds);
                 }
                 finally
                 {
