@@ -753,7 +753,7 @@ namespace SpdFlasherGui
             if (list == null) return null;
             // This returns null for a PAC browsed from disk, since no catalog name is selected
             // then.
-            return System.Linq.Enumerable.FirstOrDefault(list, f => (f.Name + " (" + f.Version + ")") == flashFwName);
+            return list.FirstOrDefault(f => (f.Name + " (" + f.Version + ")") == flashFwName);
         }
 
         private static CheckboxSetting ResolveSetting(Dictionary<string, CheckboxSetting> settings, string key)
@@ -823,7 +823,7 @@ namespace SpdFlasherGui
 
                 // The list is rebuilt only when its contents differ, so a periodic sync with no
                 // changes leaves the list and the selection untouched.
-                if (!System.Linq.Enumerable.SequenceEqual(AvailableFirmwares, newList))
+                if (!AvailableFirmwares.SequenceEqual(newList))
                 {
                     AvailableFirmwares.Clear();
                     foreach (var item in newList) AvailableFirmwares.Add(item);
@@ -1048,7 +1048,7 @@ namespace SpdFlasherGui
             var oldShutdownMode = Application.Current.ShutdownMode;
             Application.Current.ShutdownMode = ShutdownMode.OnExplicitShutdown;
             loginWin.Show();
-            var oldMainWindow = (Application.Current.Windows.OfType<MainWindow>()).FirstOrDefault();
+            var oldMainWindow = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
             if (oldMainWindow != null) oldMainWindow.Close();
             Application.Current.MainWindow = loginWin;
             Application.Current.ShutdownMode = oldShutdownMode;
@@ -1275,7 +1275,7 @@ namespace SpdFlasherGui
                                 long totalBytes = response.Content.Headers.ContentLength ?? -1;
                                 if (totalBytes <= 0 && response.Headers.TryGetValues("X-File-Size", out var sizeValues))
                                 {
-                                    string? rawSize = System.Linq.Enumerable.FirstOrDefault(sizeValues);
+                                    string? rawSize = sizeValues.FirstOrDefault();
                                     if (!string.IsNullOrWhiteSpace(rawSize) && long.TryParse(rawSize, out long parsedSize) && parsedSize > 0)
                                     {
                                         totalBytes = parsedSize;
@@ -1804,7 +1804,7 @@ namespace SpdFlasherGui
                         OnPropertyChanged(nameof(ShowFirmwareStatusPanel));
                         OnPropertyChanged(nameof(ShowPostFlashAction));
                     });
-                    task.AppendLogLine($"{$"{Application.Current.TryFindResource("Str_ErrorPrefix") ?? "[!] ERROR:"} {ex.Message}"}");
+                    task.AppendLogLine($"{Application.Current.TryFindResource("Str_ErrorPrefix") ?? "[!] ERROR:"} {ex.Message}");
                     var imeiErr = task.Imei.Replace(Application.Current.TryFindResource("Str_ImeiPrefix") as string ?? "IMEI: ", "").Trim();
                     var logToUploadErr = string.IsNullOrEmpty(task.Log) ? "" : (task.Log.Length > 20000 ? task.Log.Substring(0, 5000) + "\n...[TRUNCATED_DUE_TO_SIZE]...\n" + task.Log.Substring(task.Log.Length - 10000) : task.Log);
                     SessionState.ReportFlash("FLASH_ERROR", flashFwName, "fail", logToUploadErr, imeiErr, task.AttemptId, selectedFirmware?.Id ?? 0, selectedFirmware?.Name, selectedFirmware?.Version, "failed", task.ElapsedSeconds);
