@@ -16,8 +16,8 @@ namespace SpdFlasher.Tests
         public void LauncherUnpacksTheSetupIntoANewTempFolder()
         {
             string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-            string launcher = Path.Combine(TestPaths.RepoRoot(), "003_part", "src", "bin", configuration, "net48", "Launcher.exe");
-            string publishedSetup = Path.Combine(TestPaths.RepoRoot(), "002_SpdFlasherSetup", "src", "obj", configuration, "setup-publish");
+            string launcher = Path.Combine(TestPaths.RepoRoot(), "Launcher", "bin", configuration, "net48", "Launcher.exe");
+            string publishedSetup = Path.Combine(TestPaths.RepoRoot(), "SpdFlasherSetup", "obj", configuration, "setup-publish");
             Assert.True(File.Exists(launcher), "Launcher.exe is built with the solution: " + launcher);
             string tempDir = Directory.CreateTempSubdirectory("launcher-").FullName;
             try

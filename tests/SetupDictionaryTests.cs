@@ -27,7 +27,7 @@ namespace SpdFlasher.Tests
         [InlineData("yi")]
         public void SetupDictionaryHoldsEveryFoundKey(string language)
         {
-            var src = Path.Combine(TestPaths.RepoRoot(), "002_SpdFlasherSetup", "src");
+            var src = Path.Combine(TestPaths.RepoRoot(), "SpdFlasherSetup");
             var keys = Regex.Matches(File.ReadAllText(Path.Combine(src, "MainWindow.xaml.cs")), @"FindResource\(""([^""]+)""\)")
                 .Select(m => m.Groups[1].Value).Distinct().ToArray();
 
@@ -41,7 +41,7 @@ namespace SpdFlasher.Tests
         [InlineData("yi")]
         public void GuiDictionaryHoldsEveryStrKey(string language)
         {
-            var gui = Path.Combine(TestPaths.RepoRoot(), "001_Flashing", "src", "SpdFlasherGui");
+            var gui = Path.Combine(TestPaths.RepoRoot(), "SpdFlasherGui");
             var resources = Path.Combine(gui, "Resources");
             var sources = Directory.EnumerateFiles(gui, "*.cs", SearchOption.AllDirectories)
                 .Concat(Directory.EnumerateFiles(gui, "*.xaml", SearchOption.AllDirectories).Where(f => !f.StartsWith(resources)))
