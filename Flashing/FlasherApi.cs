@@ -170,9 +170,9 @@ public class FlasherApi
     /// </summary>
     public static async Task<bool> UploadFirmware(
         string filePath,
-        string deviceId,
+        string firmwareName,
         string productCode,
-        string notes,
+        string firmwareVersion,
         IProgress<(long transferred, long total)>? progress = null)
     {
         try
@@ -182,9 +182,9 @@ public class FlasherApi
             var fileContent = new StreamContent(new ProgressStream(File.OpenRead(filePath), progress));
             fileContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(StringTable.DecodedString552());
             form.Add(fileContent, StringTable.DecodedString553(), Path.GetFileName(filePath));
-            form.Add(new StringContent(deviceId), StringTable.DecodedString356());
+            form.Add(new StringContent(firmwareName), StringTable.DecodedString356());
             form.Add(new StringContent(productCode), StringTable.DecodedString554());
-            form.Add(new StringContent(notes), StringTable.DecodedString555());
+            form.Add(new StringContent(firmwareVersion), StringTable.DecodedString555());
 
             var response = await _uploadClient.PostAsync(StringTable.DecodedString556(), form);
 
